@@ -959,12 +959,12 @@ public class HostModel : INotifyPropertyChanged, IDisposable
         _audioEnabled = Saved.AudioEnabled;
         _touchEnabled = Saved.TouchEnabled;
         _clipboardEnabled = Saved.ClipboardEnabled;
-        // An unknown saved value (for example from corrupted settings) falls back to Low quality.
+        // An unknown saved value (for example from corrupted settings) falls back to Fluid quality.
         _quality = Enum.IsDefined(typeof(Quality), Saved.StreamQuality)
-            ? (Quality)Saved.StreamQuality : Quality.Low;
+            ? (Quality)Saved.StreamQuality : Quality.Fluid;
         // Falls back to HD.
         _resolution = Enum.IsDefined(typeof(StreamResolution), Saved.StreamResolution)
-            ? (StreamResolution)Saved.StreamResolution : StreamResolution.HD;
+            ? (StreamResolution)Saved.StreamResolution : StreamResolution.Hd;
         // Any saved frame rate other than 30 becomes 60.
         _fps = Saved.StreamFps == 30 ? 30 : 60;
         _status = TranslationSource.Instance["StatusReady"];

@@ -2,6 +2,9 @@ using System.Collections.Generic;
 
 namespace DalreRo;
 
+/// <summary>The frame type byte; 0 is never a valid kind.</summary>
+public enum PacketKind : byte { Control = 1, Configuration = 2, Video = 3, TimedVideo = 4, Audio = 5 }
+
 public class WireException : Exception
 {
     public WireException(string message) : base(message) { }

@@ -137,3 +137,25 @@ public sealed class RemoteInputState {
     public bool ReleasePen() => PenEnd();
     public bool HasHeldContacts => _mouseButtons.Count > 0 || PenDown;
 }
+
+/// <summary>Control verbs, written camel-case on the wire.</summary>
+public enum ControlAction {
+    Hello, Accepted, Settings, Feedback, Keyframe, Touch, Clipboard, Input, Keyboard,
+    AudioStart, AudioReady, AudioStop, Companion, CompanionAction, PairRequest, PairResult, Ended, Error
+}
+
+public enum RemoteInputKind { MouseMove, MouseDown, MouseUp, Scroll, Magnify }
+
+public enum GesturePhase { Began, Changed, Ended }
+
+/// <summary>
+/// What the receiver reports about once a second: frame counts are never negative and decode time
+/// is finite, 0..1000 ms.
+/// </summary>
+public sealed class ReceiverVideoFeedback {
+    public int ReceivedFrames { get; set; }
+    public int DroppedFrames { get; set; }
+    public double DecodeMilliseconds { get; set; }
+    [JsonIgnore] public bool IsValid => ReceivedFrames >= 0 && DroppedFrames >= 0 &&
+        double.IsFinite(DecodeMilliseconds) && DecodeMilliseconds is >= 0 and <= 1000;
+}

@@ -89,3 +89,9 @@ public class StreamSettings
             DerivedWidth <= MaximumEdge && DerivedHeight <= MaximumEdge) &&
         (Resolution != StreamResolution.UltraHD || Math.Abs(Aspect - 16.0 / 9.0) < 0.0001);
 }
+
+/// <summary>Encoder presets, from the lowest bitrate to the highest.</summary>
+public enum Quality { Fluid, Balanced, Crisp }
+
+/// <summary>Preset output widths: 1600, 1920, 2360 and 3840 pixels.</summary>
+public enum StreamResolution { Hd, FullHD, High, UltraHD }

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using WindowsAccessoryTransport;
+using static DalreRo.WindowsAccessoryTransport;
 
 namespace DalreRo;
 

@@ -237,7 +237,7 @@ public sealed class VideoCapture : IDisposable
         using var output1 = bestOutput;
 
         D3D11.D3D11CreateDevice(adapter1, DriverType.Unknown, DeviceCreationFlags.BgraSupport,
-            new[] { FeatureLevel.Level_11_0 }, out var d3dDevice, out var d3dContext).CheckError();
+            new[] { FeatureLevel.Level_11_0 }, out ID3D11Device d3dDevice, out ID3D11DeviceContext d3dContext).CheckError();
 
         using (d3dDevice)
         using (d3dContext)
@@ -413,7 +413,7 @@ public sealed class VideoCapture : IDisposable
                         // result is copied to a staging texture that the CPU can map.
                         d3dContext.CopyResource(stagingTexture!, outputTexture!);
 
-                        var mapped = d3dContext.Map(stagingTexture!, 0, MapMode.Read, MapFlags.None);
+                        var mapped = d3dContext.Map(stagingTexture!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
                         try
                         {
                             int yRowSize = encodeWidth * encodeHeight;
@@ -663,4 +663,28 @@ public sealed class VideoCapture : IDisposable
     }
 
     private sealed record BitrateRequest(int Value, AdaptiveBitrate? Owner, long RequestedAt);
+}
+
+/// <summary>One pending keyframe request; several requests before the encoder looks merge into one.</summary>
+internal sealed class KeyframeRequest
+{
+    private int pending;
+
+    public bool IsPending => Volatile.Read(ref pending) != 0;
+
+    /// <summary>Marks the request and wakes the encoder.</summary>
+    public void Request(Action wake)
+    {
+        Interlocked.Exchange(ref pending, 1);
+        wake();
+    }
+
+    /// <summary>True once for each pending request.</summary>
+    public bool Consume() => Interlocked.Exchange(ref pending, 0) != 0;
+}
+
+/// <summary>The host's monotonic clock for capture times on the wire.</summary>
+public static class HostClock
+{
+    public static ulong NowMicroseconds() => (ulong)(System.Diagnostics.Stopwatch.GetElapsedTime(0).Ticks / 10);
 }

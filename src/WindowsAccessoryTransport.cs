@@ -104,7 +104,7 @@ public sealed class WindowsAccessoryTransport : INotifyPropertyChanged, IDisposa
         try { return action(ctx); }
         finally { Native.libusb_exit(ctx); }
     }
-    static bool Android(ushort vendor) => vendor is 0x18D1 or 0x04E8 or 0x0BB4 or 0x0FCE or 0x1004 or 0x12D1 or 0x22D9 or 0x2717 or 0x2A70 or 0x2D95;
+    internal static bool Android(ushort vendor) => vendor is 0x18D1 or 0x04E8 or 0x0BB4 or 0x0FCE or 0x1004 or 0x12D1 or 0x22D9 or 0x2717 or 0x2A70 or 0x2D95;
     static string Path(IntPtr device)
     {
         var ports = new byte[8];
@@ -341,4 +341,16 @@ public sealed class WindowsAccessoryTransport : INotifyPropertyChanged, IDisposa
         internal struct InterfaceDescriptor { public byte Length, Type, Number, Alternate, EndpointCount, Class, Subclass, Protocol, Name; public IntPtr Endpoints, Extra; public int ExtraLength; }
         internal struct EndpointDescriptor { public byte Length, Type, Address, Attributes; public ushort Packet; public byte Interval, Refresh, SyncAddress; public IntPtr Extra; public int ExtraLength; }
     }
+}
+
+/// <summary>Android Open Accessory identifiers shared by the transport and the USB policy.</summary>
+public static class UsbAccessoryProtocol
+{
+    public const ushort GoogleVendor = 0x18D1;
+
+    /// <summary>0x2D00 is accessory mode, 0x2D01 accessory mode with ADB.</summary>
+    public static bool IsApprovedAccessoryProduct(ushort product) => product is 0x2D00 or 0x2D01;
+
+    /// <summary>A vendor whose phones the transport enumerates.</summary>
+    public static bool IsCandidateDeviceClass(ushort vendor) => WindowsAccessoryTransport.Android(vendor);
 }
