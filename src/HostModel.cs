@@ -180,6 +180,7 @@ public class HostModel : INotifyPropertyChanged, IDisposable
 
     bool _clipboardEnabled;
     ClipboardMonitor? _clipboardMonitor;
+    internal ClipboardMonitor? Clipboard => _clipboardMonitor;
     public bool ClipboardEnabled
     {
         get => _clipboardEnabled;
