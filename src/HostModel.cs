@@ -392,6 +392,7 @@ public class HostModel : INotifyPropertyChanged, IDisposable
         Notify(nameof(UsingAndroidUSB));
         Notify(nameof(AndroidUsbStatus));
         Notify(nameof(CanStartUSBAccessory));
+        Notify(nameof(NeedsUsbSelection));
     }
     private int _disposed;
 

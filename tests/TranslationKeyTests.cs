@@ -63,6 +63,7 @@ public class TranslationKeyTests
         Assert.Contains("StatusPairingRemoved", used);
         Assert.Contains("USBWaitingShort", used);
         Assert.Contains("DriverInstallDone", used);
+        Assert.Contains("UpdateCheck", used);
         Assert.Empty(used.Except(KeysIn("Resources.resx")));
         Assert.Empty(used.Except(KeysIn("Resources.tr.resx")));
     }
