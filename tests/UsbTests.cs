@@ -48,3 +48,53 @@ public class UsbTests
         host.Stop();
     }
 }
+
+public class UsbPolicyTests
+{
+    static readonly WindowsAccessoryTransport.Device Phone = new("1:2", 0x04E8, 0x6860, "R58M");
+    static readonly WindowsAccessoryTransport.Device PhoneAsAccessory = new("1:2", 0x18D1, 0x2D01);
+
+    [Fact]
+    public void DevicesMatchBySerialOrByUsbPortInAccessoryMode()
+    {
+        Assert.True(UsbAutoConnectPolicy.Matches(Phone, Phone with { Id = "1:4" }));
+        Assert.False(UsbAutoConnectPolicy.Matches(Phone, Phone with { Serial = "other" }));
+        Assert.True(UsbAutoConnectPolicy.Matches(Phone, PhoneAsAccessory));
+        Assert.False(UsbAutoConnectPolicy.Matches(Phone, PhoneAsAccessory with { Id = "1:3" }));
+        Assert.True(UsbAutoConnectPolicy.Matches(PhoneAsAccessory, Phone));
+        Assert.False(UsbAutoConnectPolicy.Matches(PhoneAsAccessory, Phone with { Vendor = 0x05AC }));
+        Assert.True(UsbAutoConnectPolicy.Matches(Phone with { Serial = "" }, Phone with { Serial = "x" }));
+    }
+
+    [Fact]
+    public void SelectionIsNeededOnlyWhenTheChoiceIsAmbiguous()
+    {
+        var policy = new UsbAutoConnectPolicy();
+        Assert.False(policy.NeedsSelection([Phone, Phone with { Id = "2:1", Serial = "B" }]));
+        policy.EnableAutomatic();
+        Assert.False(policy.NeedsSelection([Phone]));
+        Assert.True(policy.NeedsSelection([Phone, Phone with { Id = "2:1", Serial = "B" }]));
+        policy.Enable(Phone);
+        Assert.False(policy.NeedsSelection([Phone, Phone with { Id = "2:1", Serial = "B" }]));
+        Assert.True(policy.NeedsSelection([Phone with { Serial = "C" }]));
+    }
+
+    [Fact]
+    public void NextAdoptsTheOnlyDeviceAndTriesOnceWhileItStays()
+    {
+        var policy = new UsbAutoConnectPolicy();
+        policy.EnableAutomatic();
+        Assert.Null(policy.Next([Phone], listenerReady: false, running: false, busyWithOtherDevice: false));
+        Assert.Null(policy.Preferred);
+        Assert.Equal(Phone, policy.Next([Phone], true, false, false));
+        Assert.Null(policy.Next([Phone], true, false, false));
+        // Unplugged and plugged in again: one more attempt.
+        Assert.Null(policy.Next([], true, false, false));
+        Assert.Equal(Phone, policy.Next([PhoneAsAccessory], true, false, false));
+        Assert.Equal(Phone, policy.Preferred);
+        policy.ListenerRestarted();
+        Assert.Null(policy.Next([Phone], true, running: true, false));
+        Assert.Equal(Phone, policy.Next([Phone], true, false, false));
+        Assert.Null(new UsbAutoConnectPolicy().Next([Phone], true, false, false));
+    }
+}
