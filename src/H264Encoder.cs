@@ -22,6 +22,7 @@ public sealed class H264Encoder : IDisposable
     private static readonly Guid ForceKeyFrame = new("398c1b98-8353-475a-9ef2-8f265d260345");
     private const int Progressive = 2, ConstantBitrate = 0;
     private const int NeedMoreInput = unchecked((int)0xC00D6D72), NotAccepting = unchecked((int)0xC00D36B5);
+    private const int StreamChange = unchecked((int)0xC00D6D61);
     private const int NoEventsAvailable = unchecked((int)0xC00D3E80);
     private const int NeedInputEvent = 601, HaveOutputEvent = 602, NoWait = 1;
 
@@ -233,6 +234,14 @@ public sealed class H264Encoder : IDisposable
         {
             var result = transform.ProcessOutput(_MFT_PROCESS_OUTPUT_FLAGS.None, 1, buffers, out _);
             if (result == NeedMoreInput) return false;
+            if (result == StreamChange)
+            {
+                // Some hardware encoders renegotiate their output type before the first frame.
+                transform.GetOutputAvailableType(0, 0, out var renegotiated);
+                transform.SetOutputType(0, renegotiated, _MFT_SET_TYPE_FLAGS.None);
+                Marshal.ReleaseComObject(renegotiated);
+                return TakeOutput(output);
+            }
             Marshal.ThrowExceptionForHR(result);
             var encoded = buffers[0].pSample;
             encoded.GetSampleTime(out var sampleTime);
