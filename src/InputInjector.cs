@@ -47,9 +47,6 @@ public static class InputInjector
     [DllImport("user32.dll", SetLastError = true)] private static extern IntPtr CreateSyntheticPointerDevice(int type, uint maxCount, int feedback);
     [DllImport("user32.dll", SetLastError = true)] private static extern bool InjectSyntheticPointerInput(IntPtr device, PointerTypeInfo[] info, uint count);
 
-    /// <summary>The primary display's bounds, streamed when no virtual display can be had.</summary>
-    public static Rectangle PrimaryBounds() => new(0, 0, GetSystemMetrics(0), GetSystemMetrics(1));
-
     public static void Apply(RemoteInput input, Rectangle bounds)
     {
         var point = new Point(bounds.X + (int)Math.Round(input.X * Math.Max(0, bounds.Width - 1)),

@@ -289,11 +289,13 @@ public sealed class SecureChannel : IDisposable
             }
             retainedFor = null;
             model.DisplayRetained = false;
-            session.Bounds = display?.Bounds ?? InputInjector.PrimaryBounds();
+            // Without the virtual display the primary display is streamed.
+            var primary = System.Windows.Forms.Screen.PrimaryScreen!;
+            session.Bounds = display?.Bounds ?? primary.Bounds;
             bitrate?.Retire();
             capture ??= new VideoCapture(this);
             bitrate = new AdaptiveBitrate(settings, capture);
-            capture.Start(settings, display?.DeviceName);
+            capture.Start(settings, display?.DeviceName ?? primary.DeviceName);
             StreamDimensions = $"{settings.Width} × {settings.Height} · {settings.Fps} fps";
             session.Streaming = true;
         }
