@@ -31,7 +31,9 @@ public sealed class SecureChannel : IDisposable
     private VideoCapture? capture;
     private AdaptiveBitrate? bitrate;
     private VirtualDisplay? display;
-    private string? retainedFor;
+    /// <summary>The pairing the virtual display was set up for; it may come back to a retained display.</summary>
+    private string? displayOwner;
+    private bool retained;
     private AudioCapture? audio;
     private long capturedFrames, replacedFrames, encodedFrames, encodedBytes;
 
@@ -224,10 +226,10 @@ public sealed class SecureChannel : IDisposable
             // A receiver that dropped while streaming may come back to the same display.
             if (session.Streaming && !session.EndedByPeer && !session.EndedByHost && display is not null)
             {
-                retainedFor = session.Identity;
+                retained = true;
                 model.DisplayRetained = true;
             }
-            else ReleaseDisplay();
+            else if (displayOwner == session.Identity) ReleaseDisplay();
             session.Streaming = false;
             current = null;
         }
@@ -281,13 +283,12 @@ public sealed class SecureChannel : IDisposable
         {
             if (!ReferenceEquals(current, session) || session.Panel) return false;
             var settings = session.Settings = EffectiveSettings(session);
-            if (display is null || retainedFor != session.Identity)
-            {
-                ReleaseDisplay();
-                display = VirtualDisplayManager.Acquire(settings.Width, settings.Height);
-                if (display is null) model.LogLocalizedStatus("StatusVirtualDisplayUnavailable");
-            }
-            retainedFor = null;
+            // Another receiver's retained display goes; the same receiver's is kept and set to the new mode.
+            if (displayOwner != session.Identity) ReleaseDisplay();
+            display = VirtualDisplayManager.Acquire(settings.Width, settings.Height);
+            displayOwner = session.Identity;
+            if (display is null) model.LogLocalizedStatus("StatusVirtualDisplayUnavailable");
+            retained = false;
             model.DisplayRetained = false;
             // Without the virtual display the primary display is streamed.
             var primary = System.Windows.Forms.Screen.PrimaryScreen!;
@@ -320,16 +321,16 @@ public sealed class SecureChannel : IDisposable
     {
         lock (mediaLock)
         {
-            if (retainedFor is null) return;
-            ReleaseDisplay();
+            if (retained) ReleaseDisplay();
         }
     }
 
     private void ReleaseDisplay()
     {
-        if (display is not null) VirtualDisplayManager.Release();
+        VirtualDisplayManager.Release();
         display = null;
-        retainedFor = null;
+        displayOwner = null;
+        retained = false;
         model.DisplayRetained = false;
     }
 
