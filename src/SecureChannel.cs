@@ -96,7 +96,6 @@ public sealed class SecureChannel : IDisposable
             var protocol = new TlsServerProtocol(client.GetStream());
             var server = new PskTlsServer(new BcTlsCrypto(new SecureRandom()), credentials);
             protocol.Accept(server);
-            client.ReceiveTimeout = 0;
             var remote = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
             session = new Session(this, client, protocol, server.SelectedIdentity ?? "",
                 IPAddress.IsLoopback(remote.IsIPv4MappedToIPv6 ? remote.MapToIPv4() : remote));
@@ -108,6 +107,8 @@ public sealed class SecureChannel : IDisposable
             }
             var hello = session.ReadControl();
             if (hello is not { Action: ControlAction.Hello }) return;
+            // The handshake and Hello are bounded; afterwards the receiver may stay quiet.
+            client.ReceiveTimeout = 0;
             session.Hello = hello;
             await Admit(session);
         }
