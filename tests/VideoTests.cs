@@ -93,6 +93,10 @@ public class VideoTests
         now += 300;
         bitrate.Feedback(new ReceiverVideoFeedback { ReceivedFrames = 50, DroppedFrames = 10 });
         Assert.True(bitrate.Target < settings.Bitrate);
+        // A controller that is not the channel's current video start may not encode or set the start rate.
+        var channel = new SecureChannel(null!, [], 0);
+        Assert.False(channel.CanEncodeVideo(bitrate));
+        Assert.Equal(1234, channel.EncoderStartBitrateFor(bitrate, 1234));
     }
 
     [Fact]
