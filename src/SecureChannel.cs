@@ -97,7 +97,7 @@ public sealed class SecureChannel : IDisposable
             var server = new PskTlsServer(new BcTlsCrypto(new SecureRandom()), credentials);
             protocol.Accept(server);
             var remote = ((IPEndPoint)client.Client.RemoteEndPoint!).Address;
-            session = new Session(this, client, protocol, server.SelectedIdentity ?? "",
+            session = new Session(client, protocol, server.SelectedIdentity ?? "",
                 IPAddress.IsLoopback(remote.IsIPv4MappedToIPv6 ? remote.MapToIPv4() : remote));
             if (!(owned = gate.TryAcquire(BusyGrace)))
             {
@@ -518,7 +518,6 @@ public sealed class SecureChannel : IDisposable
     /// <summary>One authenticated connection, its framing and its writer thread.</summary>
     private sealed class Session
     {
-        private readonly SecureChannel channel;
         private readonly TcpClient client;
         private readonly TlsServerProtocol protocol;
         private readonly PacketParser parser = new();
@@ -528,9 +527,8 @@ public sealed class SecureChannel : IDisposable
         private readonly Thread writer;
         private volatile bool closed;
 
-        public Session(SecureChannel channel, TcpClient client, TlsServerProtocol protocol, string identity, bool loopback)
+        public Session(TcpClient client, TlsServerProtocol protocol, string identity, bool loopback)
         {
-            this.channel = channel;
             this.client = client;
             this.protocol = protocol;
             Identity = identity;
