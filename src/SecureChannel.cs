@@ -118,7 +118,8 @@ public sealed class SecureChannel : IDisposable
         }
         finally
         {
-            if (owned && session is not null) EndSession(session);
+            try { if (owned && session is not null) EndSession(session); }
+            catch (Exception exception) { DiagnosticLog.Write("Session end failed: " + exception.Message); }
             if (owned) gate.Release();
             session?.Close();
             client.Dispose();
@@ -288,23 +289,30 @@ public sealed class SecureChannel : IDisposable
             if (displayOwner != session.Identity) ReleaseDisplay();
             display = VirtualDisplayManager.Acquire(settings.Width, settings.Height);
             displayOwner = session.Identity;
-            if (display is null) model.LogLocalizedStatus("StatusVirtualDisplayUnavailable");
             retained = false;
             model.DisplayRetained = false;
-            // Without the virtual display the primary display is streamed.
-            var primary = System.Windows.Forms.Screen.PrimaryScreen!;
-            session.Bounds = display?.Bounds ?? primary.Bounds;
             bitrate?.Retire();
-            capture ??= new VideoCapture(this);
-            bitrate = new AdaptiveBitrate(settings, capture);
-            capture.Start(settings, display?.DeviceName ?? primary.DeviceName);
-            StreamDimensions = $"{settings.Width} × {settings.Height} · {settings.Fps} fps";
-            session.Streaming = true;
+            session.Streaming = display is not null;
+            if (display is null)
+            {
+                // No other screen is streamed instead; Start display tries again.
+                model.LogLocalizedStatus("StatusVirtualDisplayUnavailable");
+                capture?.Stop();
+                StreamDimensions = null;
+            }
+            else
+            {
+                session.Bounds = display.Bounds;
+                capture ??= new VideoCapture(this);
+                bitrate = new AdaptiveBitrate(settings, capture);
+                capture.Start(settings, display.DeviceName);
+                StreamDimensions = $"{settings.Width} × {settings.Height} · {settings.Fps} fps";
+            }
         }
-        model.Streaming = true;
+        model.Streaming = session.Streaming;
         UpdateAudio(session);
         model.RefreshDiagnostics();
-        return true;
+        return session.Streaming;
     }
 
     /// <summary>Starts the display for a connected receiver that is not streaming.</summary>

@@ -12,57 +12,56 @@ public sealed record VirtualDisplay(string DeviceName, Rectangle Bounds);
 /// </summary>
 public static class VirtualDisplayManager
 {
-    private static readonly int[] PresetWidths = [1600, 1920, 2360, 3840];
     /// <summary>The receiver aspects: 16:9, 16:10, 3:2, 59:41 and 4:3.</summary>
     private static readonly double[] Aspects = [16.0 / 9.0, 16.0 / 10.0, 3.0 / 2.0, 59.0 / 41.0, 4.0 / 3.0];
-    private const int AttachedToDesktop = 0x1, CurrentSettings = -1, UpdateRegistry = 0x1;
-    private const int PelsWidth = 0x80000, PelsHeight = 0x100000;
+    private const int DISPLAY_DEVICE_ATTACHED_TO_DESKTOP = 0x1, ENUM_CURRENT_SETTINGS = -1, CDS_UPDATEREGISTRY = 0x1;
+    private const int DM_PELSWIDTH = 0x80000, DM_PELSHEIGHT = 0x100000;
     private static readonly object Gate = new();
     private static bool enabled;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DisplayDevice
+    private struct DISPLAY_DEVICE
     {
-        public int Size;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Name;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string Description;
+        public int cb;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceString;
         public int StateFlags;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string Id;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string Key;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceID;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceKey;
     }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct DevMode
+    private struct DEVMODE
     {
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
-        public short SpecVersion, DriverVersion, Size, DriverExtra;
-        public int Fields, PositionX, PositionY, DisplayOrientation, DisplayFixedOutput;
-        public short Color, Duplex, YResolution, TTOption, Collate;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string FormName;
-        public short LogPixels;
-        public int BitsPerPel, PelsWidth, PelsHeight, DisplayFlags, DisplayFrequency;
-        public int IcmMethod, IcmIntent, MediaType, DitherType, Reserved1, Reserved2, PanningWidth, PanningHeight;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmDeviceName;
+        public short dmSpecVersion, dmDriverVersion, dmSize, dmDriverExtra;
+        public int dmFields, dmPositionX, dmPositionY, dmDisplayOrientation, dmDisplayFixedOutput;
+        public short dmColor, dmDuplex, dmYResolution, dmTTOption, dmCollate;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string dmFormName;
+        public short dmLogPixels;
+        public int dmBitsPerPel, dmPelsWidth, dmPelsHeight, dmDisplayFlags, dmDisplayFrequency;
+        public int dmICMMethod, dmICMIntent, dmMediaType, dmDitherType, dmReserved1, dmReserved2, dmPanningWidth, dmPanningHeight;
     }
 
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplayDevices(string? device, uint index, ref DisplayDevice displayDevice, uint flags);
+    private static extern bool EnumDisplayDevices(string? device, uint index, ref DISPLAY_DEVICE displayDevice, uint flags);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern bool EnumDisplaySettings(string device, int mode, ref DevMode devMode);
+    private static extern bool EnumDisplaySettings(string device, int mode, ref DEVMODE devMode);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern int ChangeDisplaySettingsEx(string device, ref DevMode devMode, IntPtr window, int flags, IntPtr parameter);
+    private static extern int ChangeDisplaySettingsEx(string device, ref DEVMODE devMode, IntPtr window, int flags, IntPtr parameter);
 
-    /// <summary>Each preset width at each receiver aspect, heights a multiple of 4 as StreamSettings derives them.</summary>
+    /// <summary>Each preset resolution at each receiver aspect, sized as StreamSettings sizes a receiver's stream.</summary>
     public static IReadOnlyList<(int Width, int Height)> SupportedModes() =>
-        PresetWidths.SelectMany(width => Aspects.Select(aspect =>
-            (width, (int)Math.Round(width / aspect / 4, MidpointRounding.AwayFromZero) * 4))).ToList();
+        Enum.GetValues<StreamResolution>().SelectMany(resolution => Aspects.Select(aspect =>
+            new StreamSettings { Resolution = resolution, Aspect = aspect, MaxHeight = StreamSettings.MaximumEdge }))
+            .Where(stream => stream.IsValid).Select(stream => (stream.Width, stream.Height)).ToList();
 
     internal static (int Width, int Height) NearestMode(int width, int height) =>
         SupportedModes().MinBy(mode => Math.Abs(mode.Width - width) + Math.Abs(mode.Height - height));
 
     /// <summary>
     /// The virtual display at the mode nearest to width × height, or null when the adapter can't be
-    /// had (driver missing, elevation refused, no display appeared); the session then streams the
-    /// primary display.
+    /// had (driver missing, elevation refused, no display appeared); the session then does not stream.
     /// </summary>
     public static VirtualDisplay? Acquire(int width, int height)
     {
@@ -75,24 +74,24 @@ public static class VirtualDisplayManager
             while ((name = FindDisplay()) is null && Environment.TickCount64 < deadline) Thread.Sleep(250);
             if (name is null) return null;
             var (modeWidth, modeHeight) = NearestMode(width, height);
-            var mode = new DevMode { Size = (short)Marshal.SizeOf<DevMode>(), Fields = PelsWidth | PelsHeight,
-                PelsWidth = modeWidth, PelsHeight = modeHeight };
-            var result = ChangeDisplaySettingsEx(name, ref mode, IntPtr.Zero, UpdateRegistry, IntPtr.Zero);
+            var mode = new DEVMODE { dmSize = (short)Marshal.SizeOf<DEVMODE>(), dmFields = DM_PELSWIDTH | DM_PELSHEIGHT,
+                dmPelsWidth = modeWidth, dmPelsHeight = modeHeight };
+            var result = ChangeDisplaySettingsEx(name, ref mode, IntPtr.Zero, CDS_UPDATEREGISTRY, IntPtr.Zero);
             if (result != 0) DiagnosticLog.Write($"Virtual display mode {modeWidth}x{modeHeight}: result={result}");
-            var current = new DevMode { Size = (short)Marshal.SizeOf<DevMode>() };
-            if (!EnumDisplaySettings(name, CurrentSettings, ref current)) return null;
-            return new VirtualDisplay(name, new Rectangle(current.PositionX, current.PositionY, current.PelsWidth, current.PelsHeight));
+            var current = new DEVMODE { dmSize = (short)Marshal.SizeOf<DEVMODE>() };
+            if (!EnumDisplaySettings(name, ENUM_CURRENT_SETTINGS, ref current)) return null;
+            return new VirtualDisplay(name, new Rectangle(current.dmPositionX, current.dmPositionY, current.dmPelsWidth, current.dmPelsHeight));
         }
     }
 
     /// <summary>The device name of the MttVDD adapter's display once it is on the desktop.</summary>
     private static string? FindDisplay()
     {
-        var device = new DisplayDevice { Size = Marshal.SizeOf<DisplayDevice>() };
-        for (uint index = 0; EnumDisplayDevices(null, index, ref device, 0); index++, device = new DisplayDevice { Size = Marshal.SizeOf<DisplayDevice>() })
+        var device = new DISPLAY_DEVICE { cb = Marshal.SizeOf<DISPLAY_DEVICE>() };
+        for (uint index = 0; EnumDisplayDevices(null, index, ref device, 0); index++, device = new DISPLAY_DEVICE { cb = Marshal.SizeOf<DISPLAY_DEVICE>() })
         {
-            if ((device.StateFlags & AttachedToDesktop) != 0 &&
-                device.Id.Contains("MttVDD", StringComparison.OrdinalIgnoreCase)) return device.Name;
+            if ((device.StateFlags & DISPLAY_DEVICE_ATTACHED_TO_DESKTOP) != 0 &&
+                device.DeviceID.Contains("MttVDD", StringComparison.OrdinalIgnoreCase)) return device.DeviceName;
         }
         return null;
     }

@@ -132,15 +132,15 @@ public class VideoTests
     [Fact]
     public void VirtualDisplayModesMatchTheStreamPresets()
     {
-        var modes = VirtualDisplayManager.SupportedModes();
         foreach (var resolution in Enum.GetValues<StreamResolution>())
         foreach (var aspect in new[] { 16.0 / 9.0, 16.0 / 10.0, 3.0 / 2.0, 59.0 / 41.0, 4.0 / 3.0 })
         {
-            var settings = new StreamSettings { Resolution = resolution, Aspect = aspect };
+            // Sessions carry the receiver's largest size; the display takes exactly the stream's size.
+            var settings = new StreamSettings { Resolution = resolution, Aspect = aspect, MaxWidth = 4096, MaxHeight = 4096 };
             // UltraHD is streamed at 16:9 only.
-            if (settings.IsValid) Assert.Contains((settings.Width, settings.Height), modes);
+            if (settings.IsValid)
+                Assert.Equal((settings.Width, settings.Height), VirtualDisplayManager.NearestMode(settings.Width, settings.Height));
         }
-        Assert.All(modes, mode => Assert.Equal(0, mode.Height % 4));
         Assert.Equal((1920, 1200), VirtualDisplayManager.NearestMode(1900, 1190));
     }
 }
