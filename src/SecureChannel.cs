@@ -19,7 +19,7 @@ public sealed class SecureChannel : IDisposable
     private const long FirewallHintAfterMs = 30_000;
     private static readonly TimeSpan BusyGrace = TimeSpan.FromSeconds(2);
     private readonly HostModel model;
-    private readonly TcpListener listener;
+    private TcpListener listener;
     private readonly ActiveSessionGate gate = new();
     private readonly CancellationTokenSource shutdown = new();
     private readonly object mediaLock = new();
@@ -56,7 +56,13 @@ public sealed class SecureChannel : IDisposable
 
     public void StartAccepting()
     {
-        listener.Start();
+        try { listener.Start(); }
+        catch (SocketException) when (((IPEndPoint)listener.LocalEndpoint).Port != 0)
+        {
+            // A saved port that is taken gives way to one the system chooses; HostModel then rewrites the pairings.
+            listener = TcpListener.Create(0);
+            listener.Start();
+        }
         Port = (ushort)((IPEndPoint)listener.LocalEndpoint).Port;
         firewallHint = new Timer(_ => model.RefreshDiagnostics(), null, FirewallHintAfterMs, Timeout.Infinite);
         _ = Task.Run(AcceptLoop);
@@ -107,8 +113,13 @@ public sealed class SecureChannel : IDisposable
             }
             var hello = session.ReadControl();
             if (hello is not { Action: ControlAction.Hello }) return;
-            // The handshake and Hello are bounded; afterwards the receiver may stay quiet.
+            // The handshake and Hello are bounded; afterwards the receiver may stay quiet, and one
+            // that vanished without closing is noticed by keep-alive within about half a minute.
             client.ReceiveTimeout = 0;
+            client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
+            client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveTime, 10);
+            client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveInterval, 3);
+            client.Client.SetSocketOption(SocketOptionLevel.Tcp, SocketOptionName.TcpKeepAliveRetryCount, 5);
             session.Hello = hello;
             await Admit(session);
         }
@@ -130,6 +141,12 @@ public sealed class SecureChannel : IDisposable
     {
         var hello = session.Hello!;
         var name = hello.Name ?? "Unknown device";
+        // While the companion is off a panel gets the end that switching it off gives.
+        if (hello.SessionMode == "panel" && !model.Companion.Enabled)
+        {
+            await session.EndAsync("endedByHost");
+            return;
+        }
         Pairing? approved = null;
         var invitation = model.Credential;
         if (model.IsPairingMode && invitation is not null &&
@@ -161,7 +178,7 @@ public sealed class SecureChannel : IDisposable
         session.Enqueue(new Control
         {
             Action = ControlAction.Accepted, Name = Environment.MachineName, Settings = session.Settings,
-            TouchAvailable = touch, ClipboardAllowed = model.ClipboardEnabled, AudioVersion = 1,
+            TouchAvailable = touch && model.TouchEnabled, ClipboardAllowed = model.ClipboardEnabled, AudioVersion = 1,
             CompanionVersion = 1, InputSession = session.InputSession, Credential = approved
         });
         current = session;
@@ -292,6 +309,8 @@ public sealed class SecureChannel : IDisposable
             retained = false;
             model.DisplayRetained = false;
             bitrate?.Retire();
+            // The diagnostics count the frames of the session that starts streaming.
+            if (!session.Streaming) capturedFrames = replacedFrames = encodedFrames = encodedBytes = 0;
             session.Streaming = display is not null;
             if (display is null)
             {
@@ -402,8 +421,12 @@ public sealed class SecureChannel : IDisposable
         model.SetAudioStatus("AudioStatusIdle");
     }
 
-    public void SetTouchEnabled(bool enabled) =>
+    public void SetTouchEnabled(bool enabled)
+    {
+        // The up events that would let go are dropped from now on.
+        if (!enabled) InputInjector.ReleaseAll();
         current?.Enqueue(new Control { Action = ControlAction.Touch, TouchAvailable = enabled });
+    }
 
     public void SendClipboard(string text)
     {
@@ -510,7 +533,7 @@ public sealed class SecureChannel : IDisposable
 
     public void Dispose()
     {
-        try { shutdown.Cancel(); } catch (ObjectDisposedException) { }
+        shutdown.Cancel();
         listener.Stop();
         firewallHint?.Dispose();
         if (current is { } session) session.EndAsync("endedByHost").Wait(TimeSpan.FromSeconds(1));
@@ -655,7 +678,7 @@ public sealed class SecureChannel : IDisposable
                     Diagnostics.WriterFinished();
                 }
                 TaskCompletionSource<bool>? flushed;
-                lock (flushes) { if (flushes.Remove(packet, out flushed)) { } }
+                lock (flushes) flushes.Remove(packet, out flushed);
                 flushed?.TrySetResult(written);
             }
         }

@@ -148,6 +148,19 @@ public class PairingTests
     }
 
     [Fact]
+    public void SharingBindsAnotherPortWhenTheSavedOneIsTaken()
+    {
+        var taken = TcpListener.Create(0);
+        taken.Start();
+        var saved = (ushort)((IPEndPoint)taken.LocalEndpoint).Port;
+        using var channel = new SecureChannel(null!, [], saved);
+        channel.StartAccepting();
+        Assert.NotEqual(saved, channel.Port);
+        Assert.NotEqual(0, channel.Port);
+        taken.Stop();
+    }
+
+    [Fact]
     public async Task TlsAcceptsOnlyAPairedIdentityWithItsKey()
     {
         var pairing = Credential();
