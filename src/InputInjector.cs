@@ -23,6 +23,7 @@ public static class InputInjector
     private static readonly RemoteInputState State = new();
     private static IntPtr penDevice;
     private static Point penLocation;
+    private static bool penInRange;
 
     private struct NativeInput { public uint Type; public InputUnion Union; }
     [StructLayout(LayoutKind.Explicit)]
@@ -66,9 +67,12 @@ public static class InputInjector
                     Send(MoveTo(point), Mouse(input.Button == 0 ? LeftUp : RightUp));
                     break;
                 case RemoteInputKind.Scroll:
-                    Send(MoveTo(point),
-                        Mouse(Wheel, (int)(input.DeltaY * WheelDelta * WheelNotchesAtFullScroll)),
-                        Mouse(HorizontalWheel, (int)(input.DeltaX * WheelDelta * WheelNotchesAtFullScroll)));
+                    // Positive deltas move the content down and right: the wheel turns up, the
+                    // horizontal wheel left. Only an axis that moved is turned.
+                    var scroll = new List<NativeInput> { MoveTo(point) };
+                    if (input.DeltaY != 0) scroll.Add(Mouse(Wheel, (int)(input.DeltaY * WheelDelta * WheelNotchesAtFullScroll)));
+                    if (input.DeltaX != 0) scroll.Add(Mouse(HorizontalWheel, (int)(-input.DeltaX * WheelDelta * WheelNotchesAtFullScroll)));
+                    Send([.. scroll]);
                     break;
                 case RemoteInputKind.Magnify:
                     Send(MoveTo(point), Key(Control, false), Mouse(Wheel, (int)(input.Magnification * WheelDelta)), Key(Control, true));
@@ -94,13 +98,14 @@ public static class InputInjector
         lock (Gate) Send(Key(Backspace, false), Key(Backspace, true));
     }
 
-    /// <summary>Lets go of every held mouse button and of the pen.</summary>
+    /// <summary>Lets go of every held mouse button and of the pen, and takes the pen out of range.</summary>
     public static void ReleaseAll()
     {
         lock (Gate)
         {
             foreach (var button in State.ReleaseMouseButtons()) Send(Mouse(button == 0 ? LeftUp : RightUp));
             if (State.ReleasePen()) InjectPen(penLocation, Up | InRange, 0);
+            if (penInRange) InjectPen(penLocation, Update, 0);
         }
     }
 
@@ -113,7 +118,9 @@ public static class InputInjector
                 InjectPen(point, Down | InRange | InContact, pressure);
                 break;
             case RemoteInputKind.MouseUp when State.PenEnd():
+                // Lifted, and out of range until it moves again, so no pen stays hovering.
                 InjectPen(point, Up | InRange, 0);
+                InjectPen(point, Update, 0);
                 break;
             case RemoteInputKind.MouseMove:
                 InjectPen(point, Update | InRange | (State.PenDown ? InContact : 0), State.PenDown ? pressure : 0);
@@ -125,6 +132,7 @@ public static class InputInjector
     {
         if (penDevice == IntPtr.Zero) penDevice = CreateSyntheticPointerDevice(PenPointer, 1, FeedbackDefault);
         penLocation = point;
+        penInRange = (flags & InRange) != 0;
         var info = new PointerTypeInfo
         {
             Type = PenPointer,
