@@ -42,7 +42,7 @@ namespace DalreRo
         private bool _readingNotices;
         public ObservableCollection<Definition> Definitions { get; } = new();
         public event PropertyChangedEventHandler? PropertyChanged;
-        private void Changed([CallerMemberName] string? property = null)
+        internal void Changed([CallerMemberName] string? property = null)
             => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(property));
         public bool Enabled { get => _enabled; set
         {

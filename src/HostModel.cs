@@ -513,7 +513,7 @@ public class HostModel : INotifyPropertyChanged, IDisposable
     public void RefreshLocalization()
     {
         NotifyUsbState(); Notify(nameof(TouchStatus)); Notify(nameof(TransportLabel)); Notify(nameof(AudioStatus));
-        UpdateClipboardStatus(); RefreshDiagnostics();
+        UpdateClipboardStatus(); RefreshDiagnostics(); Companion.Changed(nameof(CompanionHost.NotificationStatus));
         if (_clipboardResultKey != null) SetClipboardResult(_clipboardResultKey);
         if (_statusResourceKey != null)
         {

@@ -1,11 +1,32 @@
 using System.Configuration;
+using System.IO;
 
 namespace DalreRo.Properties;
 
 /// <summary>The user's saved preferences, in the user's own application settings file.</summary>
 public sealed class Settings : ApplicationSettingsBase
 {
-    public static Settings Default { get; } = (Settings)Synchronized(new Settings());
+    public static Settings Default { get; } = Upgraded((Settings)Synchronized(new Settings()));
+
+    /// <summary>
+    /// Each version keeps its own settings file, so after an update the previous version's settings
+    /// are carried over once, before any is read.
+    /// </summary>
+    private static Settings Upgraded(Settings settings)
+    {
+        if (!settings.UpgradeRequired) return settings;
+        settings.Upgrade();
+        settings.UpgradeRequired = false;
+        try { settings.Save(); }
+        catch (Exception exception) when (exception is ConfigurationErrorsException or IOException or UnauthorizedAccessException)
+        {
+            DiagnosticLog.Write("Settings not carried over: " + exception.GetType().Name);
+        }
+        return settings;
+    }
+
+    [UserScopedSetting, DefaultSettingValue("True")]
+    public bool UpgradeRequired { get => (bool)this[nameof(UpgradeRequired)]; set => this[nameof(UpgradeRequired)] = value; }
 
     [UserScopedSetting, DefaultSettingValue("False")]
     public bool CompanionEnabled { get => (bool)this[nameof(CompanionEnabled)]; set => this[nameof(CompanionEnabled)] = value; }
