@@ -71,8 +71,11 @@ public class CredentialTests
         var result = CredentialCommit.Replacing([old, other], replacement, records => persisted = records);
         Assert.Equal([other, replacement], result);
         Assert.Same(result, persisted);
+        // A failed save leaves the caller's list as it was.
         var current = new List<Pairing> { old };
-        Assert.Throws<IOException>(() => current = CredentialCommit.Replacing(current, replacement, _ => throw new IOException()));
+        List<Pairing>? attempted = null;
+        Assert.Throws<IOException>(() => CredentialCommit.Replacing(current, replacement, records => { attempted = records; throw new IOException(); }));
+        Assert.Equal([replacement], attempted);
         Assert.Equal([old], current);
     }
 

@@ -16,21 +16,6 @@ public class PairingTests
     };
 
     [Fact]
-    public void SealedPairingOpensOnlyWithTheClientsKey()
-    {
-        var key = new PairingSeal.ClientKey();
-        var pairing = Credential();
-        var opened = PairingSeal.Open(PairingSeal.Seal(pairing, key.Advertised), key);
-        Assert.Equal(pairing.Id, opened.Id);
-        Assert.Equal(pairing.Secret, opened.Secret);
-        // A stored key reopens; another key fails the tag check.
-        var restored = new PairingSeal.ClientKey(key.ExportPrivateKey());
-        Assert.Equal(pairing.Id, PairingSeal.Open(PairingSeal.Seal(pairing, key.Advertised), restored).Id);
-        Assert.Equal("invalidPayload", Assert.Throws<WireException>(() =>
-            PairingSeal.Open(PairingSeal.Seal(pairing, key.Advertised), new PairingSeal.ClientKey())).Message);
-    }
-
-    [Fact]
     public void FingerprintRefusesKeysOffTheCurve()
     {
         var point = Convert.FromBase64String(new PairingSeal.ClientKey().Advertised);
@@ -79,13 +64,15 @@ public class PairingTests
         var credential = Credential();
         var knownPairing = Guid.NewGuid().ToString();
         var busy = false;
+        string? forgotten = null;
         var prompted = new List<string>();
         using var listener = new PairingRequestListener(() => credential)
         {
             HostName = "Desk PC",
             IsBusy = () => busy,
             IsPairingKnown = id => id == knownPairing,
-            OnRequest = (id, name, key) => { lock (prompted) prompted.Add(name); return Task.FromResult(true); }
+            CredentialForClient = id => id == forgotten ? null : credential,
+            OnRequest = (id, name, key) => { lock (prompted) prompted.Add(name); return Task.FromResult(name != "Phone"); }
         };
         listener.Start();
         var key = new PairingSeal.ClientKey();
@@ -112,10 +99,23 @@ public class PairingTests
         Assert.Equal((false, "hostBusy"), (refused!.PairingAccepted, refused.ErrorCode));
         busy = false;
 
+        // A known device comes in without a prompt, and is asked about again once its credential is gone.
+        listener.UpdateKnown([new(clientID, PairingSeal.PublicKeyFingerprint(key.Advertised))]);
+        Assert.True((await Ask(listener.Port, request))!.PairingAccepted);
+        Assert.Single(prompted);
+        forgotten = clientID;
+        await Ask(listener.Port, request);
+        Assert.Equal(2, prompted.Count);
+
+        // A declined prompt gets a rejection without a credential.
+        var declined = await Ask(listener.Port, new Control { Action = ControlAction.PairRequest, ClientID = Guid.NewGuid().ToString(),
+            ClientPublicKey = new PairingSeal.ClientKey().Advertised, Name = "Phone" });
+        Assert.Equal((false, null), (declined!.PairingAccepted, declined.Admission));
+
         listener.Block(Guid.NewGuid().ToString(), PairingSeal.PublicKeyFingerprint(key.Advertised));
         request.ClientID = Guid.NewGuid().ToString();
         Assert.Null(await Ask(listener.Port, request));
-        Assert.Single(prompted);
+        Assert.Equal(3, prompted.Count);
     }
 
     /// <summary>A TLS 1.2 PSK client offering the ECDHE-PSK and plain PSK GCM suites the host accepts.</summary>

@@ -23,11 +23,16 @@ public class SendingTests
         Assert.False(queued);
         Assert.Equal((0, true), (queue.Snapshot().Video, queue.Snapshot().WaitingForKeyframe));
         Assert.True(queue.EnqueueVideo(Video(false), out _));
+        // A recovery keyframe is asked for at most every 500 ms while fenced.
+        Assert.True(queue.RequestRecoveryKeyframe());
+        now = 499;
+        Assert.False(queue.RequestRecoveryKeyframe());
+        now = 500;
+        Assert.True(queue.RequestRecoveryKeyframe());
         Assert.False(queue.EnqueueVideo(Video(true), out queued));
         Assert.True(queued);
         Assert.False(queue.EnqueueVideo(Video(false), out queued));
         Assert.True(queued);
-        // A recovery keyframe is asked for at most every 500 ms while fenced.
         Assert.False(queue.RequestRecoveryKeyframe());
     }
 

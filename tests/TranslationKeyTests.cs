@@ -2,6 +2,9 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
+// ApplyLanguage sets the process's culture, which tests running beside it would read.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DalreRo.Tests;
 
 public class TranslationKeyTests
@@ -69,12 +72,18 @@ public class TranslationKeyTests
     }
 
     [Fact]
-    public void TranslationSourceReadsTheEmbeddedLanguages()
+    public void TheLanguageSettingPicksTheTranslationsOrTheSystemLanguage()
     {
-        TranslationSource.Instance.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("tr");
-        Assert.Equal("Kopyala", TranslationSource.Instance["CompanionCopy"]);
-        TranslationSource.Instance.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("en");
-        Assert.Equal("Copy", TranslationSource.Instance["CompanionCopy"]);
-        Assert.Equal("NoSuchKey", TranslationSource.Instance["NoSuchKey"]);
+        var source = TranslationSource.Instance;
+        source.ApplyLanguage("tr");
+        Assert.Equal("Kopyala", source["CompanionCopy"]);
+        source.ApplyLanguage("en");
+        Assert.Equal("Copy", source["CompanionCopy"]);
+        Assert.Equal("NoSuchKey", source["NoSuchKey"]);
+        source.ApplyLanguage("system");
+        Assert.Equal(TranslationSource.SystemLanguageCode, source.CurrentCulture.TwoLetterISOLanguageName);
+        source.ApplyLanguage("tr");
+        source.ApplyLanguage("not a language");
+        Assert.Equal(TranslationSource.SystemLanguageCode, source.CurrentCulture.TwoLetterISOLanguageName);
     }
 }

@@ -71,8 +71,8 @@ public class UpdateTests
             Task.FromResult(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(manifest), RequestMessage = request });
     }
 
-    static HostUpdateService Service(string state, uint installed) =>
-        new(new HttpClient(new ManifestHandler(Manifest(Payload()))), state, () => Now, PublicKey, installed, Windows11);
+    static HostUpdateService Service(string state, uint installed, int hoursLater = 0) =>
+        new(new HttpClient(new ManifestHandler(Manifest(Payload()))), state, () => Now.AddHours(hoursLater), PublicKey, installed, Windows11);
 
     [Fact]
     public async Task ServiceOffersANewerBuildAndRemembersLater()
@@ -92,6 +92,11 @@ public class UpdateTests
             {
                 await reopened.Check();
                 Assert.False(reopened.ReminderDue);
+            }
+            using (var dayLater = Service(state, 41, hoursLater: 24))
+            {
+                await dayLater.Check();
+                Assert.True(dayLater.ReminderDue);
             }
             using var current = Service(state, 42);
             await current.Check(manual: true);

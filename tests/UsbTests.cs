@@ -19,11 +19,16 @@ public class UsbTests
         using var transport = new WindowsUsbTransport(active => { lock (states) states.Add(active); changed.Release(); }, usbmuxd.EndPoint);
         transport.Start((ushort)((IPEndPoint)host.LocalEndpoint).Port);
 
+        // Until the receiver listens on the device its Connect is refused and retried, and no session opens.
+        Assert.True(await usbmuxd.Refused.WaitAsync(Timeout));
+        Assert.True(await usbmuxd.Refused.WaitAsync(Timeout));
+        Assert.False(host.Pending());
+        Assert.Empty(states);
+        usbmuxd.Open(WindowsUsbTransport.ReceiverPort);
         var device = await usbmuxd.NextTunnel(Timeout);
         using var session = await host.AcceptTcpClientAsync().WaitAsync(Timeout);
         Assert.True(await changed.WaitAsync(Timeout));
         Assert.Equal([true], states);
-        Assert.Equal(WindowsUsbTransport.ReceiverPort, usbmuxd.RequestedPorts[0]);
 
         await device.WriteAsync("hello"u8.ToArray());
         var buffer = new byte[5];

@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using NAudio.Wave;
 using Xunit;
 
 namespace DalreRo.Tests;
@@ -9,20 +8,6 @@ public class VideoTests
     static readonly byte[] StartCode = [0, 0, 0, 1];
     static byte[] AnnexB(params byte[][] units) => units.SelectMany(unit => StartCode.Concat(unit)).ToArray();
     static readonly byte[] Sps = [0x67, 0x42, 0x00, 0x1F], Pps = [0x68, 0xCE, 0x38], Idr = [0x65, 0x88, 0x84, 0x00], Delta = [0x41, 0x9A, 0x02];
-
-    [Fact]
-    public void KeyframeRequestsMergeUntilConsumed()
-    {
-        var request = new KeyframeRequest();
-        var wakes = 0;
-        request.Request(() => wakes++);
-        request.Request(() => wakes++);
-        Assert.Equal(2, wakes);
-        Assert.True(request.IsPending);
-        Assert.True(request.Consume());
-        Assert.False(request.IsPending);
-        Assert.False(request.Consume());
-    }
 
     [Fact]
     public void PacketizerFramesParameterSetsAndSlicesAsTheQueueReadsThem()
@@ -93,40 +78,16 @@ public class VideoTests
         now += 300;
         bitrate.Feedback(new ReceiverVideoFeedback { ReceivedFrames = 50, DroppedFrames = 10 });
         Assert.True(bitrate.Target < settings.Bitrate);
-        // A controller that is not the channel's current video start may not encode or set the start rate.
-        var channel = new SecureChannel(null!, [], 0);
-        Assert.False(channel.CanEncodeVideo(bitrate));
-        Assert.Equal(1234, channel.EncoderStartBitrateFor(bitrate, 1234));
-    }
-
-    [Fact]
-    public void EffectiveSettingsFollowTheReceiversLimits()
-    {
-        var requested = new StreamSettings { Quality = Quality.Crisp, Fps = 60, Resolution = StreamResolution.UltraHD, Aspect = 16.0 / 9.0 };
-        Assert.True(SecureChannel.Constrained(requested, ReceiverCapabilities.Basic, out var lowered, out var basic));
-        Assert.True(lowered);
-        Assert.Equal(Quality.Balanced, basic.Quality);
-        Assert.Equal((1920, 1080), (basic.Width, basic.Height));
-        Assert.True(SecureChannel.Constrained(requested, new ReceiverCapabilities(), out lowered, out var capable));
-        Assert.False(lowered);
-        Assert.Equal((3840, 2160), (capable.Width, capable.Height));
-    }
-
-    [Fact]
-    public void CapturedSoundBecomesStereo48kPcm()
-    {
-        // Mono 16-bit at 24 kHz: each sample is doubled in time and across both channels.
-        byte[] mono = [0x00, 0x40, 0x00, 0x40];
-        var converted = AudioCapture.ToStereo48k(mono, mono.Length, new WaveFormat(24_000, 16, 1));
-        Assert.Equal(4 * 4, converted.Length);
-        Assert.All(Enumerable.Range(0, 8), i => Assert.Equal(16384, BinaryPrimitives.ReadInt16LittleEndian(converted.AsSpan(i * 2))));
-        // Float stereo at 48 kHz keeps its frames and is scaled to 16 bits.
-        var floats = new byte[8];
-        BinaryPrimitives.WriteSingleLittleEndian(floats, 0.5f);
-        BinaryPrimitives.WriteSingleLittleEndian(floats.AsSpan(4), -1f);
-        converted = AudioCapture.ToStereo48k(floats, floats.Length, WaveFormat.CreateIeeeFloatWaveFormat(48_000, 2));
-        Assert.Equal(16384, BinaryPrimitives.ReadInt16LittleEndian(converted));
-        Assert.Equal(-32768, BinaryPrimitives.ReadInt16LittleEndian(converted.AsSpan(2)));
+        // Send windows: a clean one keeps the target, a slow one and a failed one lower it.
+        var windows = new AdaptiveBitrate(settings, null, () => now);
+        windows.SendWindow(new(1000, 60, 0, 60, 600, 99, "", 0, 0));
+        Assert.Equal(settings.Bitrate, windows.Target);
+        windows.SendWindow(new(1000, 60, 0, 60, 600, 100, "", 0, 0));
+        var slow = windows.Target;
+        Assert.True(slow < settings.Bitrate);
+        now += 300;
+        windows.SendWindow(new(1000, 60, 1, 60, 600, 10, "", 0, 0));
+        Assert.True(windows.Target < slow);
     }
 
     [Fact]

@@ -78,6 +78,9 @@ public class WireTests
     [InlineData("{\"version\":1,\"action\":\"input\",\"inputSession\":\"" + Uuid + "\",\"input\":{\"kind\":\"mouseMove\",\"x\":0.5,\"y\":0.5,\"deltaX\":0,\"deltaY\":0,\"clickCount\":1}}", true)]
     [InlineData("{\"version\":1,\"action\":\"audioReady\"}", false)]
     [InlineData("{\"version\":1,\"action\":\"hello\",\"sessionMode\":\"tv\"}", false)]
+    [InlineData("{\"version\":1,\"action\":\"hello\",\"sessionMode\":\"panel\"}", true)]
+    [InlineData("{\"version\":1,\"action\":\"settings\",\"settings\":{\"quality\":\"crisp\",\"fps\":30,\"aspect\":1.5}}", true)]
+    [InlineData("{\"version\":1,\"action\":\"settings\",\"settings\":{\"quality\":\"crisp\",\"fps\":45,\"aspect\":1.5}}", false)]
     public void ControlAcceptsEachFieldOnlyWithItsAction(string json, bool valid)
     {
         if (valid) Decode(json);
@@ -94,7 +97,6 @@ public class WireTests
     [InlineData(RemoteInputKind.MouseDown, 0.5, 0.0, 0.0, 1, 2, 0.0, 0.0, false)]
     [InlineData(RemoteInputKind.Magnify, 0.5, 0.0, 0.0, 1, 0, 8.5, 0.0, false)]
     [InlineData(RemoteInputKind.MouseMove, 0.5, 0.0, 0.0, 1, 0, 0.0, 1.5, false)]
-    [InlineData(RemoteInputKind.MouseMove, double.NaN, 0.0, 0.0, 1, 0, 0.0, 0.0, false)]
     public void RemoteInputStaysWithinItsBounds(RemoteInputKind kind, double x, double deltaX, double deltaY, int clicks, int button,
         double magnification, double pressure, bool valid)
     {

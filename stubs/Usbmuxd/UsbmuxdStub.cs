@@ -1,6 +1,7 @@
 // Stand-in for Apple's usbmuxd service (Apple Mobile Device Service), for WindowsUsbTransport's tests:
-// it speaks the usbmux plist framing on a loopback port, reports one attached USB device, and hands
-// each accepted Connect tunnel to the test, which plays the receiver on the device.
+// it speaks the usbmux plist framing on a loopback port and answers by message type. Listen gets its
+// Result and then one attached USB device; Connect to that device on a port the test opened gets
+// Result 0 and becomes a tunnel that the test plays the receiver on; any other Connect is refused.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -13,6 +14,8 @@ namespace DalreRo.Tests;
 internal sealed class UsbmuxdStub : IDisposable
 {
     public const long DeviceID = 7;
+    /// <summary>usbmux Result numbers: done, unknown request, unknown device, connection refused.</summary>
+    private const long Ok = 0, BadCommand = 1, BadDevice = 2, ConnectionRefused = 3;
     private readonly TcpListener listener = new(IPAddress.Loopback, 0);
     private readonly Channel<NetworkStream> tunnels = Channel.CreateUnbounded<NetworkStream>();
     private readonly List<TcpClient> clients = [];
@@ -25,8 +28,16 @@ internal sealed class UsbmuxdStub : IDisposable
 
     public IPEndPoint EndPoint => (IPEndPoint)listener.LocalEndpoint;
 
-    /// <summary>The ports that Connect requests asked for, in host byte order.</summary>
-    public List<int> RequestedPorts { get; } = [];
+    private readonly HashSet<int> listening = [];
+
+    /// <summary>Released for each Connect that was refused.</summary>
+    public SemaphoreSlim Refused { get; } = new(0);
+
+    /// <summary>The receiver on the device starts listening on port (host byte order).</summary>
+    public void Open(int port)
+    {
+        lock (listening) listening.Add(port);
+    }
 
     public Task<NetworkStream> NextTunnel(TimeSpan timeout) => tunnels.Reader.ReadAsync(new CancellationTokenSource(timeout).Token).AsTask();
 
@@ -52,14 +63,25 @@ internal sealed class UsbmuxdStub : IDisposable
         var values = XDocument.Parse(Encoding.UTF8.GetString(body)).Root!.Element("dict")!.Elements("key")
             .ToDictionary(key => key.Value, key => ((XElement)key.NextNode!).Value);
         var tag = BinaryPrimitives.ReadInt32LittleEndian(header.AsSpan(12));
-        await Send(stream, tag, ("MessageType", "Result"), ("Number", 0L));
-        if (values["MessageType"] == "Listen")
-            await Send(stream, 0, ("MessageType", "Attached"), ("DeviceID", DeviceID),
-                ("Properties", new XElement("dict", new XElement("key", "ConnectionType"), new XElement("string", "USB"))));
-        else if (values["MessageType"] == "Connect" && long.Parse(values["DeviceID"]) == DeviceID)
+        switch (values["MessageType"])
         {
-            RequestedPorts.Add(BinaryPrimitives.ReverseEndianness((ushort)long.Parse(values["PortNumber"])));
-            await tunnels.Writer.WriteAsync(stream);
+            case "Listen":
+                await Send(stream, tag, ("MessageType", "Result"), ("Number", Ok));
+                await Send(stream, 0, ("MessageType", "Attached"), ("DeviceID", DeviceID),
+                    ("Properties", new XElement("dict", new XElement("key", "ConnectionType"), new XElement("string", "USB"))));
+                break;
+            case "Connect":
+                var port = BinaryPrimitives.ReverseEndianness((ushort)long.Parse(values["PortNumber"]));
+                bool open;
+                lock (listening) open = listening.Contains(port);
+                var result = long.Parse(values["DeviceID"]) != DeviceID ? BadDevice : open ? Ok : ConnectionRefused;
+                await Send(stream, tag, ("MessageType", "Result"), ("Number", result));
+                if (result == Ok) await tunnels.Writer.WriteAsync(stream);
+                else Refused.Release();
+                break;
+            default:
+                await Send(stream, tag, ("MessageType", "Result"), ("Number", BadCommand));
+                break;
         }
     }
 
