@@ -134,7 +134,7 @@ public class HostModel : INotifyPropertyChanged, IDisposable
     public bool AudioEnabled
     {
         get => _audioEnabled;
-        set { _audioEnabled = value; Notify(); Saved.AudioEnabled = value; SaveSettings(); _secureChannel?.SetAudioEnabled(value); }
+        set { _audioEnabled = value; Notify(); Notify(nameof(AudioStatus)); Saved.AudioEnabled = value; SaveSettings(); _secureChannel?.SetAudioEnabled(value); }
     }
     string? _audioStatusKey;
     public string AudioStatus =>

@@ -262,7 +262,8 @@ public sealed class SecureChannel : IDisposable
         ReceiverConstrained = false;
         model.Streaming = false;
         model.ConnectedDeviceName = null;
-        model.LogLocalizedStatus("StatusDisconnected");
+        // A session that ends because the channel is disposed leaves StopSharing's status in place.
+        if (!shutdown.IsCancellationRequested) model.LogLocalizedStatus("StatusDisconnected");
         model.UpdateClipboardStatus();
         model.RefreshDiagnostics();
     }
@@ -334,8 +335,13 @@ public sealed class SecureChannel : IDisposable
         return session.Streaming;
     }
 
-    /// <summary>Starts the display for a connected receiver that is not streaming.</summary>
-    public bool StartDisplay() => current is { Streaming: false } session && StartVideo(session);
+    /// <summary>Starts the display for a connected receiver that is not streaming; the receiver gets the settings it streams with.</summary>
+    public bool StartDisplay()
+    {
+        if (current is not { Streaming: false } session || !StartVideo(session)) return false;
+        session.Enqueue(new Control { Action = ControlAction.Settings, Settings = session.Settings });
+        return true;
+    }
 
     /// <summary>HostModel's new settings go to the running capture and to the receiver.</summary>
     public void ApplySettings()
@@ -505,8 +511,14 @@ public sealed class SecureChannel : IDisposable
     internal bool CanEncodeVideo(AdaptiveBitrate? owner) =>
         owner is { IsCurrent: true } && ReferenceEquals(owner, bitrate) && current is { } session && !session.Diagnostics.WriterStalled;
 
-    internal int EncoderStartBitrateFor(AdaptiveBitrate? owner, int fallback) =>
-        owner is not null && ReferenceEquals(owner, bitrate) ? owner.Target : fallback;
+    /// <summary>The bitrate a new encoder starts at; it counts as the owner's encoder bitrate.</summary>
+    internal int EncoderStartBitrateFor(AdaptiveBitrate? owner, int fallback)
+    {
+        if (owner is null || !ReferenceEquals(owner, bitrate)) return fallback;
+        var start = owner.Target;
+        owner.EncoderReported(start);
+        return start;
+    }
 
     internal void RecordEncodedFrame(int bytes)
     {
