@@ -542,9 +542,10 @@ public class HostModel : INotifyPropertyChanged, IDisposable
     {
         // The listener is created once and only while sharing is enabled.
         if (_pairingListener != null || !_enabled) return;
+        PairingRequestListener? listener = null;
         try
         {
-            var listener = new PairingRequestListener(() => _admittedCredential, 0, 4)
+            listener = new PairingRequestListener(() => _admittedCredential, 0, 4)
             {
                 IsBusy = () => Connected || Streaming,
                 HostName = Environment.MachineName,
@@ -578,7 +579,7 @@ public class HostModel : INotifyPropertyChanged, IDisposable
                     .Select(c => new PairAdmission.KnownClient(c.ClientID!, c.ClientPublicKeyFingerprint!))
                     .ToList());
         }
-        catch (Exception) { _pairingListener = null; }
+        catch (Exception ex) { DiagnosticLog.Write(ex.ToString()); listener?.Dispose(); _pairingListener = null; }
     }
 
     private void PersistBlocked()
@@ -1050,7 +1051,8 @@ public class HostModel : INotifyPropertyChanged, IDisposable
                     nic.Name.ToLower().Contains("virtual")) continue;
                 foreach (var addr in nic.GetIPProperties().UnicastAddresses)
                 {
-                    if (addr.Address.AddressFamily == AddressFamily.InterNetwork)
+                    if (addr.Address.AddressFamily == AddressFamily.InterNetwork &&
+                        !addr.Address.ToString().StartsWith("169.254."))
                     {
                         host = addr.Address.ToString();
                         break;
@@ -1270,6 +1272,7 @@ public class HostModel : INotifyPropertyChanged, IDisposable
         _usbTransport?.Dispose();
         _usbTransport = null;
         _clipboardMonitor?.Dispose();
+        _pairingListener?.Dispose();
         StopSharing();
     }
 }

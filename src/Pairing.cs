@@ -105,10 +105,10 @@ public bool? PairingAccepted { get; set; }
 public string? Admission { get; set; }
 public JsonElement? Statistics { get; set; }
 /// <summary>
-/// The 16384-byte cap matches the one in Decode, so a sender cannot emit a message its peer would
-/// refuse as too long.
+/// The frame length counts the type byte, so the payload stays under the parser's 16384-byte
+/// control cap and a sender cannot emit a message its peer would drop as too long.
 /// </summary>
-public Packet Encode() { var b = JsonSerializer.SerializeToUtf8Bytes(this, WireJson.Options); if (b.Length > 16384) throw new WireException("invalidLength"); return new(PacketKind.Control, b); }
+public Packet Encode() { var b = JsonSerializer.SerializeToUtf8Bytes(this, WireJson.Options); if (b.Length >= 16384) throw new WireException("invalidLength"); return new(PacketKind.Control, b); }
 /// <summary>
 /// Rejects oversize data before parsing, then checks the version, then each payload: any failure
 /// throws WireException, so a message is either fully accepted or dropped. A Keyboard message must

@@ -317,6 +317,7 @@ public sealed class VideoCapture : IDisposable
                             {
                                 pendingNv12 = null;
                                 spareNv12 = null;
+                                retainedNv12 = null;
                             }
                             // The packetizer is created here only so it can be handed to this
                             // attempt's encode worker.
