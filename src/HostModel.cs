@@ -361,7 +361,7 @@ public class HostModel : INotifyPropertyChanged, IDisposable
         // Only a device the user already consented to, and one that reports these specific vendor
         // and product IDs, skips re-enabling the policy.
         bool alreadyAuthorized = HasAutomaticUsbConsent(device) &&
-            device.Vendor == 0x18d1 && device.Product is 0x2d00 or 0x2d01;
+            device.Vendor == UsbAccessoryProtocol.GoogleVendor && UsbAccessoryProtocol.IsApprovedAccessoryProduct(device.Product);
         if (alreadyAuthorized) _automaticUsb.ListenerRestarted(); else _automaticUsb.Enable(device);
         SaveAutomaticUsb(); _automaticUsb.MarkStarted();
         // CanStartUSBAccessory above guarantees that a channel exists here.

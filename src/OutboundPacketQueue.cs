@@ -192,7 +192,7 @@ public sealed class OutboundPacketQueue
             {
                 // Oversized parameter sets are refused without touching the stored configuration
                 // or the queue state.
-                if (packet.Payload.Length >= 16384) { queued = false; return false; }
+                if (packet.Payload.Length >= PacketParser.MaximumConfigurationLength) { queued = false; return false; }
                 // A changed parameter set invalidates existing frames.  Identical
                 // updates must not discard a fully recovered stream.
                 if (_configuration == null || !_configuration.Payload.AsSpan().SequenceEqual(packet.Payload))

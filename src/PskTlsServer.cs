@@ -69,14 +69,14 @@ public class PskTlsServer : DefaultTlsServer
     {
         return new int[]
         {
-            0x1301, // TLS_AES_128_GCM_SHA256 (0x1301)
-            0x1302, // TLS_AES_256_GCM_SHA384 (0x1302)
-            0xD001, // TLS_ECDHE_PSK_WITH_AES_128_GCM_SHA256 (0xD001)
-            0xD002, // TLS_ECDHE_PSK_WITH_AES_256_GCM_SHA384 (0xD002)
-            0x00A8, // TLS_PSK_WITH_AES_128_GCM_SHA256 (0x00A8)
-            0x00A9, // TLS_PSK_WITH_AES_256_GCM_SHA384 (0x00A9)
-            0x00AE, // TLS_PSK_WITH_AES_128_CBC_SHA256 (0x00AE)
-            0x00AF  // TLS_PSK_WITH_AES_256_CBC_SHA384 (0x00AF)
+            CipherSuite.TLS_AES_128_GCM_SHA256,
+            CipherSuite.TLS_AES_256_GCM_SHA384,
+            CipherSuite.TLS_ECDHE_PSK_WITH_AES_128_GCM_SHA256,
+            CipherSuite.TLS_ECDHE_PSK_WITH_AES_256_GCM_SHA384,
+            CipherSuite.TLS_PSK_WITH_AES_128_GCM_SHA256,
+            CipherSuite.TLS_PSK_WITH_AES_256_GCM_SHA384,
+            CipherSuite.TLS_PSK_WITH_AES_128_CBC_SHA256,
+            CipherSuite.TLS_PSK_WITH_AES_256_CBC_SHA384
         };
     }
 

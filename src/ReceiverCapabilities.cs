@@ -21,7 +21,7 @@ public class ReceiverCapabilities
     public bool Audio { get; set; } = true;
 
     public static readonly ReceiverCapabilities Basic = new()
-    { MaxFPS = 60, MaxWidth = 1920, MaxHeight = 1080, Touch = false, Audio = false };
+    { MaxFPS = BasicMaxFPS, MaxWidth = BasicMaxWidth, MaxHeight = BasicMaxHeight, Touch = false, Audio = false };
 
     [JsonIgnore]
     public bool IsValid => MaxFPS is 30 or BasicMaxFPS &&

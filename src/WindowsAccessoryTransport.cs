@@ -146,7 +146,7 @@ public sealed class WindowsAccessoryTransport : INotifyPropertyChanged, IDisposa
             {
                 var device = Marshal.ReadIntPtr(list, i * IntPtr.Size);
                 if (Path(device) != selection.Id || Native.libusb_get_device_descriptor(device, out var d) != 0) continue;
-                var accessory = d.Vendor == 0x18D1 && d.Product is 0x2D00 or 0x2D01;
+                var accessory = d.Vendor == UsbAccessoryProtocol.GoogleVendor && UsbAccessoryProtocol.IsApprovedAccessoryProduct(d.Product);
                 if (!accessory && (accessoryOnly || d.Vendor != selection.Vendor || d.Product != selection.Product)) return IntPtr.Zero;
                 Check(Native.libusb_open(device, out var handle));
                 if (!accessory && !string.IsNullOrEmpty(selection.Serial) && ReadSerial(handle, d.Serial) != selection.Serial) { Native.libusb_close(handle); return IntPtr.Zero; }
@@ -184,7 +184,7 @@ public sealed class WindowsAccessoryTransport : INotifyPropertyChanged, IDisposa
             token.ThrowIfCancellationRequested();
             h = Open(ctx, selection, !allowSwitch, out var d);
             if (h == IntPtr.Zero) throw new IOException("Selected USB device unavailable");
-            if (d.Vendor != 0x18D1 || d.Product is not (0x2D00 or 0x2D01))
+            if (d.Vendor != UsbAccessoryProtocol.GoogleVendor || !UsbAccessoryProtocol.IsApprovedAccessoryProduct(d.Product))
             {
                 var protocol = new byte[2];
                 if (Native.libusb_control_transfer(h, 0xC0, 51, 0, 0, protocol, 2, 2000) != 2 || protocol[1] != 0 || protocol[0] is < 1 or > 2) throw new IOException("AOA unavailable");
