@@ -36,7 +36,7 @@ public static class PairingEndpoint {
 
 public sealed class ActiveSessionGate {
     private int _owned;
-    // One Mac owns the receiver. Rejecting a second client locally prevents concurrent encoder/input sessions.
+    // One receiver owns the host. Rejecting a second client locally prevents concurrent encoder/input sessions.
     public bool TryAcquire() => Interlocked.CompareExchange(ref _owned, 1, 0) == 0;
     /// <summary>
     /// Polls every 10 ms until the gate frees or the grace period ends, blocking the calling
@@ -120,7 +120,7 @@ public static Control Decode(byte[] data) { if (data.Length > PacketParser.Maxim
 public sealed class RemoteInputState {
     private readonly HashSet<int> _mouseButtons = new();
     public bool PenDown { get; private set; }
-    // JSON input milestone: one pointer, accepted from `mouseDown` through a matching `mouseUp`.
+    // One pointer, accepted from `mouseDown` through a matching `mouseUp`.
     public bool MouseDown(int button) => _mouseButtons.Add(button);
     public bool MouseUp(int button) => _mouseButtons.Remove(button);
     /// <summary>

@@ -280,7 +280,6 @@ public sealed class PairingRequestListener : IDisposable
             ClientID = clientID,
             ClientPublicKeyFingerprint = pairing.ClientPublicKeyFingerprint,
         };
-        pairing.ClientID = clientID;
         // The fingerprint is taken from the key the device presented, replacing whatever the
         // provider's credential carried.
         pairing.ClientPublicKeyFingerprint = PairingSeal.PublicKeyFingerprint(clientPublicKey);

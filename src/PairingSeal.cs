@@ -35,7 +35,7 @@ public static class PairingSeal
         private readonly AsymmetricCipherKeyPair _pair;
 
         /// <summary>Fresh P-256 key for a new pairing attempt.</summary>
-        public ClientKey() => _pair = PairingSeal.ClientKey.Generate();
+        public ClientKey() => _pair = Generate();
 
         /// <summary>Reopens a stored identity key (pkcs8-DER private).</summary>
         public ClientKey(byte[] privateKeyDer)
@@ -56,7 +56,7 @@ public static class PairingSeal
         /// change the key.
         /// </summary>
         internal static ClientKey FromScalar(byte[] scalar)
-            => new(new ECPrivateKeyParameters(new BigInteger(1, scalar), PairingSeal.P256));
+            => new(new ECPrivateKeyParameters(new BigInteger(1, scalar), P256));
 
         /// <summary>Uncompressed 65-byte P-256 public point, base64 — 88 chars.</summary>
         public string Advertised => Convert.ToBase64String(CompressedCompatible(_pair.Public));
@@ -126,7 +126,7 @@ public static class PairingSeal
         var nonce = new byte[NonceLength];
         // A fresh ephemeral key per seal means a random 12-byte nonce never repeats under the same
         // derived key.
-        RandomNumberGenerator.Fill((Span<byte>)nonce);
+        RandomNumberGenerator.Fill(nonce);
         return SealPayload(plaintext, advertisedPublicKey, ephemeral, nonce);
     }
 

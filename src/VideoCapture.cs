@@ -227,10 +227,9 @@ public sealed class VideoCapture : IDisposable
         // after a backoff and does not switch to another screen.
         if (targetDeviceName is not null && !foundTarget)
         {
-            var requestedDevice = targetDeviceName;
             bestAdapter.Dispose();
             bestOutput.Dispose();
-            throw new Exception($"İstenen ekran bulunamadı: {requestedDevice}. Ekran yapılandırması değişmiş olabilir.");
+            throw new Exception($"İstenen ekran bulunamadı: {targetDeviceName}. Ekran yapılandırması değişmiş olabilir.");
         }
 
         using var adapter1 = bestAdapter;
@@ -324,7 +323,7 @@ public sealed class VideoCapture : IDisposable
                             var packetizer = new H264Packetizer(encodeWidth, encodeHeight);
                             channel.ReportLocalizedVideoStatus("VideoStarting", encodeWidth, encodeHeight);
 
-                            var vpcd = new VideoProcessorContentDescription
+                            var contentDesc = new VideoProcessorContentDescription
                             {
                                 InputFrameFormat = VideoFrameFormat.Progressive,
                                 InputFrameRate = new Rational((uint)settings.Fps, 1),
@@ -335,7 +334,7 @@ public sealed class VideoCapture : IDisposable
                                 OutputHeight = (uint)encodeHeight,
                                 Usage = VideoUsage.PlaybackNormal
                             };
-                            videoDevice.CreateVideoProcessorEnumerator(vpcd, out processorEnum).CheckError();
+                            videoDevice.CreateVideoProcessorEnumerator(contentDesc, out processorEnum).CheckError();
                             videoDevice.CreateVideoProcessor(processorEnum!, 0, out processor).CheckError();
 
                             var outTexDesc = new Texture2DDescription
@@ -417,14 +416,14 @@ public sealed class VideoCapture : IDisposable
                         var mapped = d3dContext.Map(stagingTexture!, 0, MapMode.Read, Vortice.Direct3D11.MapFlags.None);
                         try
                         {
-                            int yRowSize = encodeWidth * encodeHeight;
-                            int uvRowSize = (encodeWidth * encodeHeight) / 2;
+                            int yPlaneSize = encodeWidth * encodeHeight;
+                            int uvPlaneSize = (encodeWidth * encodeHeight) / 2;
                             int rowPitch = (int)mapped.RowPitch;
                             // This fast path assumes the rows are tightly packed. The UV plane
                             // then follows the Y plane directly, and one copy takes both planes.
                             if (rowPitch == encodeWidth)
                             {
-                                Marshal.Copy(mapped.DataPointer, nv12!, 0, yRowSize + uvRowSize);
+                                Marshal.Copy(mapped.DataPointer, nv12!, 0, yPlaneSize + uvPlaneSize);
                             }
                             else
                             {
@@ -434,7 +433,7 @@ public sealed class VideoCapture : IDisposable
                                 // UV rows (interleaved)
                                 nint uvSrc = mapped.DataPointer + (encodeHeight * rowPitch);
                                 for (int row = 0; row < encodeHeight / 2; row++)
-                                    Marshal.Copy(uvSrc + row * rowPitch, nv12!, yRowSize + row * encodeWidth, encodeWidth);
+                                    Marshal.Copy(uvSrc + row * rowPitch, nv12!, yPlaneSize + row * encodeWidth, encodeWidth);
                             }
                         }
                         finally
