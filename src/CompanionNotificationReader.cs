@@ -41,11 +41,11 @@ public sealed class CompanionNotificationReader
                 // Forgets mapped ids of notifications no longer among the newest eight, so the map
                 // never grows past that set.
                 foreach(var k in _ids.Keys.Where(k=>!alive.Contains(k)).ToList())_ids.Remove(k);
-                return all.Select(Visible).ToList();
+                return all.Select(ToNotice).ToList();
             }
         }catch{Support="unavailable";return new();}
     }
-    private CompanionNotice Visible(UserNotification n){
+    private CompanionNotice ToNotice(UserNotification n){
         // Each system id maps to a random uppercase GUID that stays the same while the
         // notification is still shown.
         if(!_ids.TryGetValue(n.Id,out var id))_ids[n.Id]=id=Guid.NewGuid().ToString().ToUpperInvariant();

@@ -59,7 +59,7 @@ public static class PairingSeal
             => new(new ECPrivateKeyParameters(new BigInteger(1, scalar), P256));
 
         /// <summary>Uncompressed 65-byte P-256 public point, base64 — 88 chars.</summary>
-        public string Advertised => Convert.ToBase64String(CompressedCompatible(_pair.Public));
+        public string Advertised => Convert.ToBase64String(UncompressedPoint(_pair.Public));
 
         /// <summary>
         /// A random GUID until WithIdentity replaces it; it is not derived from the key.
@@ -224,7 +224,7 @@ public static class PairingSeal
     private static byte[] CompressedPoint(AsymmetricKeyParameter key)
         => ((ECPublicKeyParameters)key).Q.Normalize().GetEncoded(compressed: true);
 
-    private static byte[] CompressedCompatible(AsymmetricKeyParameter key)
+    private static byte[] UncompressedPoint(AsymmetricKeyParameter key)
     {
         var point = ((ECPublicKeyParameters)key).Q.Normalize();
         // The advertised key is the uncompressed point; the sealed pairing
